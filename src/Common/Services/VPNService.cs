@@ -230,8 +230,8 @@ public sealed class VPNService : ProcessHost, ISingletonService
             })
             .AddToDisposables(this);
 
-        // Warm-up is set by the start line and cleared by the finish line. It stays true until the
-        // finish line arrives.
+        // Warm-up is set by the start line and cleared by the finish line, or by StopVPN when the
+        // bridge is stopped before that line arrives.
         Output
             .Where(x => !string.IsNullOrEmpty(x) && x.Contains("Starting connection warmup"))
             .Select(_ => true)
@@ -307,6 +307,7 @@ public sealed class VPNService : ProcessHost, ISingletonService
         // start.
         Connected = false;
         ActiveConnections = 0;
+        InJoinWarmupPeriod = false;
 
         m_connectionTestSupported.Clear();
         m_connectionTestUnsupported.Clear();

@@ -88,17 +88,16 @@ public class SystemStatsViewModel : BaseWindowViewModel
 
 		m_timer = Observable.Interval(TimeSpan.FromSeconds(1));
 
-		// Merge emits whichever service changed last, not an OR of both states; a stop of one
-		// service reads as "not running" until the other emits again.
-		m_isRunning = Observable.Merge
+		// True while either service runs, from the latest state of both.
+		m_isRunning = Observable.CombineLatest
 		(
 			vpnService.WhenAnyValue(x => x.ProcessState).Select(x => x == ProcessState.Running),
-			hxService.WhenAnyValue(x => x.ProcessState).Select(x => x == ProcessState.Running)
+			hxService.WhenAnyValue(x => x.ProcessState).Select(x => x == ProcessState.Running),
+			(vpnRunning, hxRunning) => vpnRunning || hxRunning
 		);
 
-		// Runs on every false from either service, so one service stopping zeroes the text and
-		// clears the charts even while the other still runs; the next tick with a running service
-		// refills them.
+		// Runs when neither service runs, so the text is zeroed and the charts cleared; the next
+		// tick with a running service refills them.
 		m_isRunning.Where(x => x == false).Select(_ => TimeSpan.Zero).Subscribe(x => {
 			UpTime = x;
 			CpuUsageString = "0.0 %";
@@ -192,8 +191,8 @@ public class SystemStatsViewModel : BaseWindowViewModel
 		// nothing ticks before the first second elapses.
 		m_timer.CombineLatest(m_isRunning).Where(x => x.Second).Select(_ => UpTime.Add(TimeSpan.FromSeconds(1))).BindTo(this, x => x.UpTime).AddToDisposables(this);
 
-		// Each service state is read fresh here because the merged flag only tells that the last
-		// reported service is running.
+		// Each service state is read fresh here because the combined flag only tells that at least
+		// one service is running.
 		m_timer.CombineLatest(m_isRunning).Where(x => x.Second).Subscribe(_ =>
 		{
 			bool bVpnRunOk = vpnService.ProcessState == ProcessState.Running;

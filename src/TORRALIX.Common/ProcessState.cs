@@ -1,0 +1,7 @@
+namespace Application.TORRALIX.Common;
+
+public enum ProcessState
+{
+    Stopped,
+    Running,
+}
