@@ -129,8 +129,12 @@ public sealed class VPNService : ProcessHost, ISingletonService
             .Subscribe(x =>
             {
                 // The count is lowered for every "closed connection" line, before the address is
-                // parsed, so it stays paired with the raise made for each accepted line.
-                ActiveConnections--;
+                // parsed, so it stays paired with the raise made for each accepted line. A line that
+                // arrives after StopVPN reset the count leaves it at zero.
+                if (ActiveConnections > 0)
+                {
+                    ActiveConnections--;
+                }
                 if (string.IsNullOrEmpty(x))
                 {
                     return;

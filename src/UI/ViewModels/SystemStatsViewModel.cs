@@ -60,7 +60,14 @@ public class SystemStatsViewModel : BaseWindowViewModel
 	/// <summary>
 	/// Working set of this process in megabytes, 1048576 bytes each.
 	/// </summary>
-	private static double UIMemoryUse => Process.GetCurrentProcess().WorkingSet64 / 1048576d;
+	private static double UIMemoryUse
+	{
+		get
+		{
+			using var process = Process.GetCurrentProcess();
+			return process.WorkingSet64 / 1048576d;
+		}
+	}
 
 	public SystemStatsViewModel(VPNService vpnService, ProxyHXService hxService, DiscoveryService discoveryService)
 	{
@@ -187,13 +194,13 @@ public class SystemStatsViewModel : BaseWindowViewModel
 			},
 			values6);
 
-		// CombineLatest waits until both the timer and a running state have produced a value, so
-		// nothing ticks before the first second elapses.
-		m_timer.CombineLatest(m_isRunning).Where(x => x.Second).Select(_ => UpTime.Add(TimeSpan.FromSeconds(1))).BindTo(this, x => x.UpTime).AddToDisposables(this);
+		// Only a timer tick advances, with the latest running state, so nothing ticks before the
+		// first second elapses and a service starting or stopping adds no tick.
+		m_timer.WithLatestFrom(m_isRunning).Where(x => x.Second).Select(_ => UpTime.Add(TimeSpan.FromSeconds(1))).BindTo(this, x => x.UpTime).AddToDisposables(this);
 
 		// Each service state is read fresh here because the combined flag only tells that at least
 		// one service is running.
-		m_timer.CombineLatest(m_isRunning).Where(x => x.Second).Subscribe(_ =>
+		m_timer.WithLatestFrom(m_isRunning).Where(x => x.Second).Subscribe(_ =>
 		{
 			bool bVpnRunOk = vpnService.ProcessState == ProcessState.Running;
 			bool bHxRunOk = hxService.ProcessState == ProcessState.Running;
@@ -327,7 +334,7 @@ public class SystemStatsViewModel : BaseWindowViewModel
 		// stops and restarts.
 		var start = DateTime.UtcNow;
 
-		m_timer.CombineLatest(m_isRunning).Where(x => x.Second).Subscribe(_ =>
+		m_timer.WithLatestFrom(m_isRunning).Where(x => x.Second).Subscribe(_ =>
 		{
 			var currentTime = DateTime.UtcNow - start;
 
