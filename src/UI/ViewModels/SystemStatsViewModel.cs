@@ -134,45 +134,40 @@ public class SystemStatsViewModel : BaseWindowViewModel
 
 		// SendBps is bytes per second; times 8 and divided by 1000000 gives megabits, e.g. 2500000
 		// B/s plots as 20 Mbit.
-		var values1 = new List<Func<double>> { () => TruncateValue(vpnService.SendBps * 8d / 1000000) };
 		SendPlotModel = CreatePlotModel(
 			"Send",
 			new[]
 			{
 				"Sent in megabits"
 			},
-			values1);
+			new List<Func<double>> { () => TruncateValue(vpnService.SendBps * 8d / 1000000) });
 
-		var values2 = new List<Func<double>> { () => TruncateValue(vpnService.ReceiveBps * 8d / 1000000) };
 		ReceivePlotModel = CreatePlotModel(
 			"Receive",
 			new[]
 			{
 				"Received in megabits"
 			},
-			values2);
+			new List<Func<double>> { () => TruncateValue(vpnService.ReceiveBps * 8d / 1000000) });
 
-		var values3 = new List<Func<double>> { () => m_rttValue };
 		RttPlotModel = CreatePlotModel(
 			"Round Trip Time",
 			new[]
 			{
 				"Round Trip Time in milliseconds"
 			},
-			values3);
+			new List<Func<double>> { () => m_rttValue });
 
-		var values4 = new List<Func<double>> { () => vpnService.SendLostPackets };
 		PacketLossPlotModel = CreatePlotModel(
 			"Packet Loss",
 			new[]
 			{
 				"Lost packets percentage"
 			},
-			values4);
+			new List<Func<double>> { () => vpnService.SendLostPackets });
 
 		// Order here must match the series titles and the three-entry colour list in
 		// CreatePlotModel, which indexes all three by position.
-		var values5 = new List<Func<double>> { () => m_processGPU3DComputeValue, () => m_processGPUDecodeValue, () => m_processGPUEncodeValue };
 		ProcessGPUPlotModel = CreatePlotModel(
 			"Process GPU",
 			new[]
@@ -181,9 +176,8 @@ public class SystemStatsViewModel : BaseWindowViewModel
 				"Decode percentage",
 				"Encode percentage"
 			},
-			values5);
+			new List<Func<double>> { () => m_processGPU3DComputeValue, () => m_processGPUDecodeValue, () => m_processGPUEncodeValue });
 
-		var values6 = new List<Func<double>> { () => m_systemGPU3DComputeValue, () => m_systemGPUDecodeValue, () => m_systemGPUEncodeValue };
 		SystemGPUPlotModel = CreatePlotModel(
 			"System GPU",
 			new[]
@@ -192,7 +186,7 @@ public class SystemStatsViewModel : BaseWindowViewModel
 				"Decode percentage",
 				"Encode percentage"
 			},
-			values6);
+			new List<Func<double>> { () => m_systemGPU3DComputeValue, () => m_systemGPUDecodeValue, () => m_systemGPUEncodeValue });
 
 		// Only a timer tick advances, with the latest running state, so nothing ticks before the
 		// first second elapses and a service starting or stopping adds no tick.
@@ -276,7 +270,7 @@ public class SystemStatsViewModel : BaseWindowViewModel
 			OxyColor.Parse("#1f77b4"),
 		};
 
-		var legend1 = new Legend
+		var legend = new Legend
 		{
 			LegendPosition = LegendPosition.TopRight,
 			LegendPlacement = LegendPlacement.Outside,
@@ -284,7 +278,7 @@ public class SystemStatsViewModel : BaseWindowViewModel
 			LegendTitleFontWeight = FontWeights.Bold
 		};
 
-		model.Legends.Add(legend1);
+		model.Legends.Add(legend);
 
 		foreach (var (val, idx) in values.Select((val, idx) => (val, idx)))
 		{
