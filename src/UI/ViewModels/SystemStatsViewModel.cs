@@ -211,15 +211,13 @@ public class SystemStatsViewModel : BaseWindowViewModel
 
 			MemoryUsageString = $"{percentage:N1} %";
 
-			var bufferLength = (uint)(bVpnRunOk ? vpnService.BufferLength : 0);
+			var bufferLength = bVpnRunOk ? vpnService.BufferLength : 0;
 			BufferString = $"{bufferLength} ms";
 
 			SendBpsString = vpnService.SendBps.ToBandwidthUnitFromBytes();
 			ReceiveBpsString = vpnService.ReceiveBps.ToBandwidthUnitFromBytes();
 
-			// The cast to uint drops any fraction, so a loss of 2.9 shows as 2 %, while the chart
-			// plots the raw value.
-			var sendLostPackets = (uint)(bVpnRunOk ? vpnService.SendLostPackets : 0);
+			var sendLostPackets = bVpnRunOk ? vpnService.SendLostPackets : 0;
 			PacketLossString = $"{sendLostPackets} %";
 
 			// Rtt is divided by 1000 before display in ms, so it is taken to arrive in
