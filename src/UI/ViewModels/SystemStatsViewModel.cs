@@ -119,7 +119,6 @@ public class SystemStatsViewModel : BaseWindowViewModel
 			ProcessGPUEncodeString = "0.0 %";
 			ProcessGPUDecodeString = "0.0 %";
 			SystemGPU3DComputeString = "0.0 %";
-			SystemGPU3DComputeString = "0.0 %";
 			ProcessGPU3DComputeString = "0.0 %";
 
 			ClearPlot(SendPlotModel);
@@ -240,8 +239,6 @@ public class SystemStatsViewModel : BaseWindowViewModel
 			SystemGPUEncodeString = $"{m_systemGPUEncodeValue} %";
 			SystemGPUDecodeString = $"{m_systemGPUDecodeValue} %";
 			SystemGPU3DComputeString = $"{m_systemGPU3DComputeValue} %";
-			SystemGPU3DComputeString = $"{m_systemGPU3DComputeValue} %";
-			ProcessGPU3DComputeString = $"{m_processGPU3DComputeValue} %";
 		}).AddToDisposables(this);
 	}
 
@@ -379,11 +376,6 @@ public class SystemStatsViewModel : BaseWindowViewModel
 				if (item is LineSeries lineSeries)
 				{
 					lineSeries.Points.Clear();
-
-					for (int i = 0; i < lineSeries.Points.Count; i++)
-					{
-						lineSeries.Points.RemoveAt(0);
-					}
 				}
 			}
 		}
