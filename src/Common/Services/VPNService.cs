@@ -264,7 +264,7 @@ public sealed class VPNService : ProcessHost, ISingletonService
             .Subscribe(x =>
             {
                 StopVPN();
-                ErrorCommand.Execute($"The encryption key was rejected by the host.").Subscribe().Dispose();
+                ErrorCommand.Execute("The encryption key was rejected by the host.").Subscribe().Dispose();
             })
             .AddToDisposables(this);
 
